@@ -68,8 +68,7 @@ namespace DepoSevk
 
         /// <summary>
         /// Parts are cleared first, so a key missing from the string leaves that part empty instead
-        /// of keeping the old value. IntegradntegratedSecurity is not cleared: once true, it stays
-        /// true.
+        /// of keeping the old value.
         /// </summary>
         public void ConnectionStringParse()
         {
@@ -79,6 +78,7 @@ namespace DepoSevk
                 userId = "";
                 password = "";
                 catalogName = "";
+                IntegradntegratedSecurity = false;
                 if (name == null) name = "";
                 return;
             }
@@ -87,6 +87,7 @@ namespace DepoSevk
             userId = "";
             password = "";
             catalogName = "";
+            IntegradntegratedSecurity = false;
             if (name == null) name = "";
             string[] cntrArr = this.connectionString.Split(';');
 
@@ -100,12 +101,12 @@ namespace DepoSevk
                     if (section.ToUpper(cultureInfo).Contains("DATA SOURCE"))
                     {
                         string[] dataSourceSplit = section.Split('=');
-                        if (dataSourceSplit.Length > 0) hostName = dataSourceSplit[1].ToString();
+                        if (dataSourceSplit.Length > 1) hostName = dataSourceSplit[1].ToString();
                     }
                     if (section.ToUpper(cultureInfo).Contains("INITIAL CATALOG"))
                     {
                         string[] dataBaseSplit = section.Split('=');
-                        if (dataBaseSplit.Length > 0) catalogName = dataBaseSplit[1].ToString();
+                        if (dataBaseSplit.Length > 1) catalogName = dataBaseSplit[1].ToString();
                     }
                     if (section.ToUpper(cultureInfo).Contains("INTEGRATED SECURITY"))
                     {
@@ -115,12 +116,12 @@ namespace DepoSevk
                     if (section.ToUpper(cultureInfo).Contains("USER ID"))
                     {
                         string[] userIdSplit = section.Split('=');
-                        if (userIdSplit.Length > 0) userId = userIdSplit[1].ToString();
+                        if (userIdSplit.Length > 1) userId = userIdSplit[1].ToString();
                     }
                     if (section.ToUpper(cultureInfo).Contains("PASSWORD"))
                     {
                         string[] passwordSplit = section.Split('=');
-                        if (passwordSplit.Length > 0) password = passwordSplit[1].ToString();
+                        if (passwordSplit.Length > 1) password = passwordSplit[1].ToString();
                     }
                 }
             }

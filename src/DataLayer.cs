@@ -14,7 +14,7 @@ namespace DepoSevk
         /// Captured once when the type is first used; later changes to the UI culture are not seen.
         /// </summary>
         public static string decimalSeperator = CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
-        public int CommandTimeOut;
+        public int CommandTimeOut = 30;
 
         Commander LG = new Commander();
         private Exception errorMessage = null;
@@ -188,8 +188,7 @@ namespace DepoSevk
                             command.CommandTimeout = CommandTimeOut;
 
                             // A custom CommandTimeOut applies to one ExeCute call only; it is
-                            // reset to 30 once read. Before it is first set it is 0, which
-                            // SqlCommand treats as no time limit.
+                            // reset to 30 once read.
                             if (CommandTimeOut != 30)
                             {
                                 CommandTimeOut = 30;
@@ -743,11 +742,11 @@ namespace DepoSevk
         }
 
         /// <summary>
-        /// Encodes the UTF-8 bytes of the given text itself; no file is read. "ab" becomes "YWI=".
+        /// Reads the file at the given path and encodes its bytes as base64.
         /// </summary>
         public string ImageFiletoBase64String(string image)
         {
-            var Result = Convert.ToBase64String(Encoding.UTF8.GetBytes(image));
+            var Result = Convert.ToBase64String(System.IO.File.ReadAllBytes(image));
             return Result;
         }
 
