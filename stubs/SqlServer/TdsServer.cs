@@ -67,6 +67,7 @@ namespace SqlServer
 
         void Serve(TcpClient client)
         {
+            client.NoDelay = true;
             using (client)
             using (NetworkStream stream = client.GetStream())
             using (var session = new Session(dbFile))
@@ -229,7 +230,7 @@ namespace SqlServer
                 r.ReadByte(); // status flags
                 object value = ReadValue(r);
                 values.Add(value);
-                parameters[parameter] = value;
+                if (parameter.Length > 0) parameters[parameter] = value;
             }
             if (name == null) session.Run((string)values[0], parameters, w, 0xFF);
             else session.Call(name, parameters, w, 0xFF);
