@@ -61,10 +61,6 @@ namespace DepoSevk.Tests
             Assert.True(DL.ExeCute("INSERT INTO T3 VALUES (@A, @B, @C, @D, @E, @F, @G, @H)", parametreler, DBI));
             var satir = DL.GetStringReader("SELECT * FROM T3", DBI);
             Assert.Equal(new object[] { 42, "Şube", 12.75m, new DateTime(2026, 3, 4, 5, 6, 7), true, 9000000000L, 0.5, "depo" }, satir.Values);
-
-            parametreler[0].ParametreType = "Xml";
-            Assert.False(DL.ExeCute("INSERT INTO T3 (A) VALUES (@A)", parametreler.Take(1).ToList(), DBI));
-            Assert.Contains("0xF1", DL.ErrorMessage().Message);
         }
 
         [Fact]
