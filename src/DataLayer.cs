@@ -687,7 +687,7 @@ namespace DepoSevk
         {
             foreach (SqlDbType dbType in (SqlDbType[])Enum.GetValues(typeof(SqlDbType)))
             {
-                if (dbType.ToString().ToUpper() == typeName.ToUpper())
+                if (dbType.ToString().ToUpperInvariant() == typeName.ToUpperInvariant())
                 {
                     return dbType;
                 }

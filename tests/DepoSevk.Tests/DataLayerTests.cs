@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -61,6 +62,11 @@ namespace DepoSevk.Tests
             Assert.True(DL.ExeCute("INSERT INTO T3 VALUES (@A, @B, @C, @D, @E, @F, @G, @H)", parametreler, DBI));
             var satir = DL.GetStringReader("SELECT * FROM T3", DBI);
             Assert.Equal(new object[] { 42, "Şube", 12.75m, new DateTime(2026, 3, 4, 5, 6, 7), true, 9000000000L, 0.5, "depo" }, satir.Values);
+
+            var kultur = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try { Assert.Equal((SqlDbType.Int, SqlDbType.DateTime), (DL.GetDBType("INT"), DL.GetDBType("DATETIME"))); }
+            finally { CultureInfo.CurrentCulture = kultur; }
         }
 
         [Fact]
