@@ -22,12 +22,12 @@ namespace DepoSevk
 
         public void WriteLog(LogLevel loglevel, string Message, System.Exception ex)
         {
-            this.logger.Log<System.Exception>(loglevel, ex);
+            this.logger.Log(loglevel, ex, Message);
         }
 
         public void WriteLog(LogLevel loglevel, string Message, SqlException ex)
         {
-            this.logger.Log<SqlException>(loglevel, ex);
+            this.logger.Log(loglevel, ex, Message);
         }
     }
 }
