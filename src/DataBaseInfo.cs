@@ -15,7 +15,7 @@ namespace DepoSevk
         public string password;
         public string catalogName;
         public string connectionString;
-        public bool IntegradntegratedSecurity;
+        public bool IntegratedSecurity;
 
         /// <summary>
         /// Fixed culture for ToUpper, so key matching does not vary with the machine. Under a
@@ -28,7 +28,7 @@ namespace DepoSevk
         }
 
         /// <summary>
-        /// IntegradntegratedSecurity is still false here, so the built string uses a SQL login.
+        /// IntegratedSecurity is still false here, so the built string uses a SQL login.
         /// </summary>
         public DataBaseInfo(string text, string hostName, string userId, string password, string catalogName)
         {
@@ -54,7 +54,7 @@ namespace DepoSevk
             sqlConnectionStringBuilder.UserID = userId;
             sqlConnectionStringBuilder.Password = password;
             sqlConnectionStringBuilder.InitialCatalog = catalogName;
-            sqlConnectionStringBuilder.IntegratedSecurity = IntegradntegratedSecurity;
+            sqlConnectionStringBuilder.IntegratedSecurity = IntegratedSecurity;
             // Always written as false, whatever the parsed string held.
             sqlConnectionStringBuilder.MultipleActiveResultSets = false;
             return sqlConnectionStringBuilder.ConnectionString.ToString();
@@ -78,7 +78,7 @@ namespace DepoSevk
                 userId = "";
                 password = "";
                 catalogName = "";
-                IntegradntegratedSecurity = false;
+                IntegratedSecurity = false;
                 if (name == null) name = "";
                 return;
             }
@@ -87,7 +87,7 @@ namespace DepoSevk
             userId = "";
             password = "";
             catalogName = "";
-            IntegradntegratedSecurity = false;
+            IntegratedSecurity = false;
             if (name == null) name = "";
             string[] cntrArr = this.connectionString.Split(';');
 
@@ -111,7 +111,7 @@ namespace DepoSevk
                     if (section.ToUpper(cultureInfo).Contains("INTEGRATED SECURITY"))
                     {
                         string[] issplit = section.Split('=');
-                        if (issplit.Length > 1 && issplit[1].Trim().ToUpper(cultureInfo).Equals("TRUE")) this.IntegradntegratedSecurity = true;
+                        if (issplit.Length > 1 && issplit[1].Trim().ToUpper(cultureInfo).Equals("TRUE")) this.IntegratedSecurity = true;
                     }
                     if (section.ToUpper(cultureInfo).Contains("USER ID"))
                     {

@@ -131,17 +131,17 @@ namespace DepoSevk.Tests
             var kurulan = new DataBaseInfo("Server", "127.0.0.1,1433", "sa", "gizli", "DEPO");
             var okunan = new DataBaseInfo("Server", kurulan.ConnectionString());
             Assert.Equal(("127.0.0.1,1433", "sa", "gizli", "DEPO", false),
-                (okunan.HostName(), okunan.UserId(), okunan.Password(), okunan.DatabaseCatalog(), okunan.IntegradntegratedSecurity));
+                (okunan.HostName(), okunan.UserId(), okunan.Password(), okunan.DatabaseCatalog(), okunan.IntegratedSecurity));
         }
 
         [Fact]
         public void ChangeFromIntegratedSecurityToABareKeyAndSqlLoginClearsTheFlag()
         {
             var dbi = new DataBaseInfo("Server", "Data Source=A;Initial Catalog=B;Integrated Security=True");
-            Assert.True(dbi.IntegradntegratedSecurity);
+            Assert.True(dbi.IntegratedSecurity);
             dbi.ConnectionStringChange("Data Source;Initial Catalog=C;User ID=u;Password=p");
             Assert.Equal((false, "", "C", "u", "p"),
-                (dbi.IntegradntegratedSecurity, dbi.HostName(), dbi.DatabaseCatalog(), dbi.UserId(), dbi.Password()));
+                (dbi.IntegratedSecurity, dbi.HostName(), dbi.DatabaseCatalog(), dbi.UserId(), dbi.Password()));
         }
     }
 }
