@@ -67,7 +67,7 @@ namespace DepoSevk
                         // as "1" or "yes", clears it.
                         if (i.Attributes["key"].Value.ToUpper() == "ESZAMANLAMA")
                         {
-                            DepoSevk.Basic.EsZamanlama = i.Attributes["value"].Value.ToString().ToUpper().Equals("TRUE");
+                            DepoSevk.Basic.EsZamanlama = i.Attributes["value"].Value.ToUpper().Equals("TRUE");
                         }
                     }
                     IsReadConfig = true;

@@ -57,7 +57,7 @@ namespace DepoSevk
             sqlConnectionStringBuilder.IntegratedSecurity = IntegratedSecurity;
             // Always written as false, whatever the parsed string held.
             sqlConnectionStringBuilder.MultipleActiveResultSets = false;
-            return sqlConnectionStringBuilder.ConnectionString.ToString();
+            return sqlConnectionStringBuilder.ConnectionString;
         }
 
         public void ConnectionStringChange(string connectionString)
@@ -101,12 +101,12 @@ namespace DepoSevk
                     if (section.ToUpper(cultureInfo).Contains("DATA SOURCE"))
                     {
                         string[] dataSourceSplit = section.Split('=');
-                        if (dataSourceSplit.Length > 1) hostName = dataSourceSplit[1].ToString();
+                        if (dataSourceSplit.Length > 1) hostName = dataSourceSplit[1];
                     }
                     if (section.ToUpper(cultureInfo).Contains("INITIAL CATALOG"))
                     {
                         string[] dataBaseSplit = section.Split('=');
-                        if (dataBaseSplit.Length > 1) catalogName = dataBaseSplit[1].ToString();
+                        if (dataBaseSplit.Length > 1) catalogName = dataBaseSplit[1];
                     }
                     if (section.ToUpper(cultureInfo).Contains("INTEGRATED SECURITY"))
                     {
@@ -116,12 +116,12 @@ namespace DepoSevk
                     if (section.ToUpper(cultureInfo).Contains("USER ID"))
                     {
                         string[] userIdSplit = section.Split('=');
-                        if (userIdSplit.Length > 1) userId = userIdSplit[1].ToString();
+                        if (userIdSplit.Length > 1) userId = userIdSplit[1];
                     }
                     if (section.ToUpper(cultureInfo).Contains("PASSWORD"))
                     {
                         string[] passwordSplit = section.Split('=');
-                        if (passwordSplit.Length > 1) password = passwordSplit[1].ToString();
+                        if (passwordSplit.Length > 1) password = passwordSplit[1];
                     }
                 }
             }

@@ -122,7 +122,7 @@ namespace DepoSevk
                 {
                     using (SqlCommand command = new SqlCommand(CommandText, connection))
                     {
-                        command.Parameters.AddWithValue("@TABLO", (object)TabloAdi ?? string.Empty);
+                        command.Parameters.AddWithValue("@TABLO", TabloAdi ?? string.Empty);
 
                         connection.Open();
                         return long.Parse(command.ExecuteScalar().ToString());
@@ -555,8 +555,7 @@ namespace DepoSevk
                         SqlDataReader DR = command.ExecuteReader();
                         while (DR.Read())
                         {
-                            object Sonuc = DR[0];
-                            DATAS.Add(Sonuc);
+                            DATAS.Add(DR[0]);
                         }
 
                         return DATAS;
@@ -595,10 +594,7 @@ namespace DepoSevk
                         SqlDataReader DR = command.ExecuteReader();
                         while (DR.Read())
                         {
-                            object id = DR[0];
-                            object ad = DR[1];
-                            erpItem item = new erpItem() { ID = Convert.ToInt64(id), AD = ad.ToString() };
-                            DATAS.Add(item);
+                            DATAS.Add(new erpItem() { ID = Convert.ToInt64(DR[0]), AD = DR[1].ToString() });
                         }
 
                         return DATAS;
@@ -685,7 +681,7 @@ namespace DepoSevk
         /// </summary>
         public SqlDbType GetDBType(string typeName)
         {
-            foreach (SqlDbType dbType in (SqlDbType[])Enum.GetValues(typeof(SqlDbType)))
+            foreach (SqlDbType dbType in Enum.GetValues(typeof(SqlDbType)))
             {
                 if (dbType.ToString().ToUpperInvariant() == typeName.ToUpperInvariant())
                 {
@@ -716,9 +712,7 @@ namespace DepoSevk
                         {
                             for (int i = 0; i < DR.FieldCount; i++)
                             {
-                                string key = DR.GetName(i);
-                                object value = DR.GetValue(i);
-                                dr.Add(key, value);
+                                dr.Add(DR.GetName(i), DR.GetValue(i));
                             }
                             return dr;
                         }
@@ -746,8 +740,7 @@ namespace DepoSevk
         /// </summary>
         public string ImageFiletoBase64String(string image)
         {
-            var Result = Convert.ToBase64String(System.IO.File.ReadAllBytes(image));
-            return Result;
+            return Convert.ToBase64String(System.IO.File.ReadAllBytes(image));
         }
 
         #region IDisposable Support
