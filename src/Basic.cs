@@ -54,11 +54,11 @@ namespace DepoSevk
                         // wins.
                         if (i.Attributes["name"].Value.ToLower() == "local")
                         {
-                            DepoSevk.Basic.PcPosLocalConnectionString = i.Attributes["connectionString"].Value;
+                            Basic.PcPosLocalConnectionString = i.Attributes["connectionString"].Value;
                         }
                         if (i.Attributes["name"].Value.ToLower() == "server")
                         {
-                            DepoSevk.Basic.PcPosServerConnectionString = i.Attributes["connectionString"].Value;
+                            Basic.PcPosServerConnectionString = i.Attributes["connectionString"].Value;
                         }
                     }
                     foreach (XmlNode i in LoadConfig["configuration"]["appSettings"].ChildNodes)
@@ -67,7 +67,7 @@ namespace DepoSevk
                         // as "1" or "yes", clears it.
                         if (i.Attributes["key"].Value.ToUpper() == "ESZAMANLAMA")
                         {
-                            DepoSevk.Basic.EsZamanlama = i.Attributes["value"].Value.ToUpper().Equals("TRUE");
+                            Basic.EsZamanlama = i.Attributes["value"].Value.ToUpper().Equals("TRUE");
                         }
                     }
                     IsReadConfig = true;

@@ -30,9 +30,9 @@ namespace DepoSevk
         /// <summary>
         /// IntegratedSecurity is still false here, so the built string uses a SQL login.
         /// </summary>
-        public DataBaseInfo(string text, string hostName, string userId, string password, string catalogName)
+        public DataBaseInfo(string name, string hostName, string userId, string password, string catalogName)
         {
-            this.name = text;
+            this.name = name;
             this.hostName = hostName;
             this.userId = userId;
             this.password = password;
@@ -40,9 +40,9 @@ namespace DepoSevk
             this.connectionString = ConnectionStringBuild();
         }
 
-        public DataBaseInfo(string text, string connectionString)
+        public DataBaseInfo(string name, string connectionString)
         {
-            this.name = text;
+            this.name = name;
             this.connectionString = connectionString;
             ConnectionStringParse();
         }

@@ -154,7 +154,7 @@ namespace DepoSevk
                 using (SqlConnection connection = new SqlConnection(DBI.ConnectionString() + ";Connect Timeout=3;"))
                 {
                     connection.Open();
-                };
+                }
                 return true;
             }
             catch (SqlException SQLERR)
